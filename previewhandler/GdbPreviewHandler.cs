@@ -7,6 +7,7 @@
  */
 using System;
 using System.Runtime.InteropServices;
+using System.Windows;
 using System.Windows.Interop;
 
 namespace GdbSchemaParser;
@@ -67,6 +68,8 @@ public sealed class GdbPreviewHandler : IPreviewHandler, IInitializeWithFile, II
         {
             RootVisual = control
         };
+        // The control has no background of its own, and a window's default clear colour is black.
+        _source.CompositionTarget.BackgroundColor = SystemColors.WindowColor;
         // Started as a dispatcher operation, so that the load continues on this thread after its
         // background parse, as it does in the viewer's window.
         control.Dispatcher.InvokeAsync(() => control.LoadGdbAsync(_path ?? string.Empty));

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Windows;
 using System.Windows.Interop;
 using GdbSchemaParser;
@@ -27,7 +28,11 @@ public class GdbPreviewHandlerTests
             handler.Initialize(item, 0);
             var rect = new RECT { Right = 300, Bottom = 200 };
             handler.SetWindow(new WindowInteropHelper(host).Handle, ref rect);
+            // The host calls in from native code, where no synchronization context is set.
+            var context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
             handler.DoPreview();
+            SynchronizationContext.SetSynchronizationContext(context);
 
             handler.GetWindow(out IntPtr window);
             var control = (GdbPreviewControl)HwndSource.FromHwnd(window).RootVisual;
