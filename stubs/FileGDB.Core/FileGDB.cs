@@ -60,12 +60,13 @@ public sealed class FileGDB : IDisposable
     {
         var paths = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var items = rows.Find(r => string.Equals(r.Name, "GDB_Items", StringComparison.OrdinalIgnoreCase));
-        if (items.Name is null || !File.Exists(TablePath(folder, items.Id)))
+        string file = TablePath(folder, items.Id);
+        if (items.Name is null || !File.Exists(file))
         {
             return paths;
         }
 
-        using var table = new Table(TablePath(folder, items.Id));
+        using var table = new Table(file);
         int name = table.IndexOf("Name");
         int path = table.IndexOf("Path");
         foreach (var (_, values) in table.ReadRows())

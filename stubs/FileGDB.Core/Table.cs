@@ -20,6 +20,8 @@ public sealed class Table : IDisposable
     private readonly string _path;
     private readonly BinaryReader _reader;
     private readonly bool _utf8;
+    /// <summary>Each row starts with one null flag per nullable field (ObjectID aside), eight to a byte.</summary>
+    private readonly int _nullFlagBytes;
 
     internal Table(string path)
     {
@@ -47,6 +49,7 @@ public sealed class Table : IDisposable
                 fields.Add(ReadField(layerFlags));
             }
             Fields = fields;
+            _nullFlagBytes = (fields.Count(f => f.Nullable && f.Type != FieldType.ObjectID) + 7) / 8;
         }
         catch
         {
@@ -220,8 +223,7 @@ public sealed class Table : IDisposable
     {
         _reader.BaseStream.Position = offset + 4; // after the blob's size
         var values = new string?[Fields.Count];
-        int nullableCount = Fields.Count(f => f.Nullable && f.Type != FieldType.ObjectID);
-        byte[] nullFlags = _reader.ReadBytes((nullableCount + 7) / 8);
+        byte[] nullFlags = _reader.ReadBytes(_nullFlagBytes);
         int nullable = 0;
         for (int i = 0; i < Fields.Count; i++)
         {
