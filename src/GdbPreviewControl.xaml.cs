@@ -76,6 +76,11 @@ public partial class GdbPreviewControl : UserControl
     /// </summary>
     private bool _isUiUpdating;
     private int _totalItems;
+    /// <summary>
+    /// Counts the loads started; a load that is no longer the latest when its parse ends drops its
+    /// result.
+    /// </summary>
+    private int _loadVersion;
 
     public GdbPreviewControl()
     {
@@ -94,10 +99,12 @@ public partial class GdbPreviewControl : UserControl
     /// All state is reset before parsing, so a second load does not mix in nodes or remembered keys
     /// from the previous folder. The placeholder is shown at once, and the await hands control back
     /// to the UI while the catalog is read. Any exception from the worker, including one from
-    /// FileGDB.Core, ends up as placeholder text instead of propagating to the caller.
+    /// FileGDB.Core, ends up as placeholder text instead of propagating to the caller. A load that a
+    /// later one has overtaken shows neither its tree nor its error.
     /// </summary>
     public async Task LoadGdbAsync(string gdbPath, bool showFields)
     {
+        int loadVersion = ++_loadVersion;
         _sourceRootNodes.Clear();
         _displayedRootNodes.Clear();
         _expandedKeys.Clear();
@@ -114,6 +121,7 @@ public partial class GdbPreviewControl : UserControl
         try
         {
             var (roots, itemCount) = await Task.Run(() => ParseGdbInBackground(gdbPath, showFields));
+            if (loadVersion != _loadVersion) return;
             _sourceRootNodes = roots;
             _totalItems = itemCount;
 
@@ -132,6 +140,7 @@ public partial class GdbPreviewControl : UserControl
         }
         catch (Exception ex)
         {
+            if (loadVersion != _loadVersion) return;
             SetPlaceholder("解析异常：" + ex.Message);
         }
     }

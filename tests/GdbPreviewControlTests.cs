@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using GdbSchemaParser;
 using Xunit;
 
@@ -55,6 +56,11 @@ public class GdbPreviewControlTests
             await control.LoadGdbAsync(folder, true);
             Assert.StartsWith("解析异常：", Wpf.Roots(control).Single().DisplayText);
             await control.LoadGdbAsync(Path.Combine(folder, "missing.gdb"), true);
+            Wpf.AssertTree("错误：找不到指定的 GDB 路径", control);
+            // An earlier load still parsing when a later one ends keeps none of its result.
+            Task earlier = control.LoadGdbAsync(Wpf.DataPath, true);
+            await control.LoadGdbAsync(Path.Combine(folder, "missing.gdb"), true);
+            await earlier;
             Wpf.AssertTree("错误：找不到指定的 GDB 路径", control);
         }
         finally
