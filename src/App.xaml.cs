@@ -69,8 +69,8 @@ public partial class App : Application
         {
             // The registrar gets the folder holding the executable; BaseDirectory normally ends
             // with a backslash, which is trimmed, so "C:\Tools\" is passed as "C:\Tools".
-            var gdbDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
-            GdbShellRegistrar.Install(gdbDir);
+            var installPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
+            GdbShellRegistrar.Install(installPath);
             MessageBox.Show(
                 "GDB Previewer 安装成功！\n\n" +
                 "已启用功能:\n" +
