@@ -47,10 +47,9 @@ namespace GdbSchemaParser
 
         private void BtnOpenDir_Click(object sender, RoutedEventArgs e)
         {
-            string dir = _gdbPath;
             // If the path is not an existing directory, the click does nothing.
-            if (Directory.Exists(dir))
-                Process.Start("explorer.exe", $"\"{dir}\"");
+            if (Directory.Exists(_gdbPath))
+                Process.Start("explorer.exe", $"\"{_gdbPath}\"");
         }
     }
 }
