@@ -20,8 +20,7 @@ namespace GdbSchemaParser
         private const string ProgIdKey = @"Software\Classes\ESRI.GDB.Database";
         private const string PreviewHandlerClsid = "{7A4C1B2E-8D3F-4B9A-9E5C-0F1A2B3C4D5E}";
         /// <summary>
-        /// Name of the ShellEx subkey where a preview handler is looked up; the hard-coded path in
-        /// Uninstall must stay equal to it.
+        /// Name of the ShellEx subkey where a preview handler is looked up.
         /// </summary>
         private const string PreviewHandlerIid = "{8895b1c6-b41f-4c1c-a562-0d564250836f}";
 
@@ -75,9 +74,8 @@ namespace GdbSchemaParser
             Registry.CurrentUser.DeleteSubKeyTree(FileTypeKey, false);
             Registry.CurrentUser.DeleteSubKeyTree(ProgIdKey, false);
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\GDB Previewer", false);
-            // The same Directory subkey that RegisterPreviewAssociationsOnly writes, with the
-            // interface id spelled out instead of the constant.
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\Directory\ShellEx\{8895b1c6-b41f-4c1c-a562-0d564250836f}", false);
+            // The same Directory subkey that RegisterPreviewAssociationsOnly writes.
+            Registry.CurrentUser.DeleteSubKeyTree($@"Software\Classes\Directory\ShellEx\{PreviewHandlerIid}", false);
             RefreshShell();
         }
 
