@@ -24,9 +24,8 @@ namespace GdbSchemaParser
         /// </summary>
         private const string PreviewHandlerIid = "{8895b1c6-b41f-4c1c-a562-0d564250836f}";
 
-        private const string AqsFilter = "System.FileName:\"*.gdb\"";
-
         // Windows Shell 高级查询语法:匹配文件名以 .gdb 结尾。
+        private const string AqsFilter = "System.FileName:\"*.gdb\"";
 
         [System.Runtime.InteropServices.DllImport("shell32.dll")]
         private static extern void SHChangeNotify(int wEventId, uint uFlags, IntPtr dwItem1, IntPtr dwItem2);
@@ -80,7 +79,7 @@ namespace GdbSchemaParser
         }
 
 
-        // 1. 在目录上注册右键菜单，仅对名称以 .gdb 结尾的目录显示。
+        // 在目录上注册右键菜单，仅对名称以 .gdb 结尾的目录显示。
         private static void RegisterDirectoryVerb(string exePath)
         {
             // HKCU\Software\Classes\Directory\shell\GdbPreviewer
@@ -104,7 +103,7 @@ namespace GdbSchemaParser
 
         }
 
-        // 2. 注册 .gdb 文件类型
+        // 注册 .gdb 文件类型
         private static void RegisterFileType(string exePath)
         {
             // HKCR\.gdb
@@ -150,7 +149,7 @@ namespace GdbSchemaParser
         }
 
 
-        // 3. 注册 IPreviewHandler 到 Windows 预览窗格。
+        // 注册 IPreviewHandler 到 Windows 预览窗格。
         private static void RegisterPreviewAssociationsOnly()
         {
             // HKCR\.gdb\ShellEx\{8895b1c6-...}  <- 直接指向 CLSID
@@ -176,7 +175,7 @@ namespace GdbSchemaParser
         }
 
 
-        // 4. 记录安装路径,方便以后查看 / 卸载
+        // 记录安装路径,方便以后查看 / 卸载
         private static void RegisterInstallPath(string installPath)
         {
             using (var key = Registry.CurrentUser.CreateSubKey(@"Software\GDB Previewer"))
@@ -187,7 +186,7 @@ namespace GdbSchemaParser
             }
         }
 
-        // 5. 通知 Explorer 刷新关联
+        // 通知 Explorer 刷新关联
         private static void RefreshShell()
         {
             // Runs last so associations are re-read after all keys exist; without it the changes
